@@ -75,16 +75,6 @@ namespace SerialLinkLib
     };
 
     /// <summary>
-    /// The minimal view contract: connection state and a formatted log sink using composite format
-    /// placeholders.
-    /// </summary>
-    public interface IViewClient
-    {
-        void SetConnected(bool connected);
-        void Log(string str, params object[] args);
-    };
-
-    /// <summary>
     /// The member order sets the numeric values, so inserting or reordering members changes the
     /// codes; they do not follow the numbering StatusToStr uses.
     /// </summary>
