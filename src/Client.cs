@@ -83,6 +83,7 @@ namespace SerialLinkLib
         {            
             parser = new Parser(this);
             Connection = new Connection(parser);
+            CommandReturnEvent += parser.CommandHandler;
             this.view = view;
 
             // Subscribed in the constructor, so these handlers run before any handler added later

@@ -21,8 +21,7 @@ namespace SerialLinkLib
         }
 
         /// <summary>
-        /// Only calls made through IDisposable release the port; the public Dispose below has an
-        /// empty body.
+        /// Releases the port; the reader thread's next read then fails and ends its loop.
         /// </summary>
         void IDisposable.Dispose()
         {
@@ -31,6 +30,7 @@ namespace SerialLinkLib
 
         public void Dispose()
         {
+            ((IDisposable)this).Dispose();
         }
 
         ~Connection()

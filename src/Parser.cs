@@ -725,7 +725,7 @@ namespace SerialLinkLib
         /// Type 0 is an acknowledgement, 1 a finished command and 3 an error; other values are
         /// ignored, and a non-CommandReturnEventArgs argument throws InvalidCastException.
         /// </summary>
-        void CommandHandler(object sender, EventArgs e)
+        internal void CommandHandler(object? sender, EventArgs e)
         {
             var args = (CommandReturnEventArgs)e;
             if (args.Type == 0)

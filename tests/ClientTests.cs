@@ -80,5 +80,22 @@ namespace SerialLinkLib.Tests
 
             Assert.Equal("SetConnected(False)", record.Calls.Last(c => c.StartsWith("SetConnected")));
         }
+
+        [Fact]
+        public void Dispose_ReleasesThePortForTheNextClient()
+        {
+            using var device = new GripperDevice();
+            var (firstView, firstRecord) = RecordingView.Create();
+            var first = new Gripper(firstView);
+            first.Connect(device.PortName);
+            Assert.True(firstRecord.WaitFor("SetConnected(True)"));
+
+            first.Dispose();
+            var (view, record) = RecordingView.Create();
+            using var gripper = new Gripper(view);
+            gripper.Connect(device.PortName);
+
+            Assert.True(record.WaitFor("SetConnected(True)"));
+        }
     }
 }
