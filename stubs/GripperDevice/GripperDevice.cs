@@ -26,7 +26,7 @@ namespace SerialLinkLib.Stubs
         /// </summary>
         public Dictionary<string, string> Values { get; }
 
-        public List<string> Log { get; } =
+        private readonly List<string> log =
         [
             "[7,123400,0,\"Session started\"]",
             "[7,123456,1,\"Temperature warning\"]"
@@ -105,10 +105,10 @@ namespace SerialLinkLib.Stubs
         {
             lock (Values)
             {
-                Match log = Regex.Match(line, @"^LOG\[([0-9]+)\]\?$");
-                if (log.Success && int.TryParse(log.Groups[1].Value, out int idx) && idx < Log.Count)
+                Match entry = Regex.Match(line, @"^LOG\[([0-9]+)\]\?$");
+                if (entry.Success && int.TryParse(entry.Groups[1].Value, out int idx) && idx < log.Count)
                 {
-                    return $"LOG[{idx}]={Log[idx]}";
+                    return $"LOG[{idx}]={log[idx]}";
                 }
                 if (line.EndsWith('?') && Values.TryGetValue(line[..^1], out string? value))
                 {

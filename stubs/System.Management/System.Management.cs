@@ -5,9 +5,9 @@
 
 namespace System.Management
 {
-    public enum ImpersonationLevel { Default, Anonymous, Identify, Impersonate, Delegate }
+    public enum ImpersonationLevel { Impersonate }
 
-    public enum AuthenticationLevel { Default, None, Connect, Call, Packet, PacketIntegrity, PacketPrivacy, Unchanged }
+    public enum AuthenticationLevel { Default }
 
     public class ConnectionOptions
     {
