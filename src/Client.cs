@@ -163,7 +163,8 @@ namespace SerialLinkLib
 
         public void Disconnect()
         {
-            if (isConnected)
+            // Also taken when the port is open but no identity reply matched, so it is closed.
+            if (!allowConnect)
             {
                 // Cleared before closing, so SendCommand stops forwarding at once.
                 isConnected = false;
@@ -179,7 +180,9 @@ namespace SerialLinkLib
                 finally
                 {
                     // Runs even if the close throws, so the view always sees DISCONNECTED and a
-                    // new Connect is allowed.
+                    // new Connect is allowed. Cleared again once the reader thread has stopped, as
+                    // an ID reply it parsed meanwhile may have set it.
+                    isConnected = false;
                     ConnectionEvent?.Invoke(this, new ConnectionEventArgs(ConnectionEventArgs.DISCONNECTED));
                     allowConnect = true;
                 }

@@ -82,6 +82,21 @@ namespace SerialLinkLib.Tests
         }
 
         [Fact]
+        public void Disconnect_OtherIdentity_ReleasesThePortForAReconnect()
+        {
+            using var device = new GripperDevice("OTHER-DEVICE");
+            var (view, record) = RecordingView.Create();
+            using var gripper = new Gripper(view);
+            gripper.Connect(device.PortName);
+            Assert.True(record.WaitFor("OnIDChanged(OTHER-DEVICE)", 2));
+
+            gripper.Disconnect();
+            gripper.Connect(device.PortName);
+
+            Assert.True(record.WaitFor("OnIDChanged(OTHER-DEVICE)", 4));
+        }
+
+        [Fact]
         public void Dispose_ReleasesThePortForTheNextClient()
         {
             using var device = new GripperDevice();
