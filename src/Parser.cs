@@ -55,17 +55,17 @@ namespace SerialLinkLib
                     var command = msg.Substring(4, msg.Length - 4);
                     if (CheckCommandName(command))
                     {
-                        client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(0, msg.Substring(4, msg.Length - 4)));
+                        client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(CommandReturnEventArgs.ACK, command));
                     }
                     else
                     {
-                        Log("Expected valid command name after ACK: {0}", msg.Substring(4, msg.Length - 4));
+                        Log("Expected valid command name after ACK: {0}", command);
                     }
                 }
                 else
                 {
                     // A bare "ACK" is raised with the whole message as the command name.
-                    client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(0, msg));
+                    client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(CommandReturnEventArgs.ACK, msg));
                 }
             }
             else if (msg.Length > 3 && msg.Substring(0, 4) == "ERR ")
@@ -73,7 +73,7 @@ namespace SerialLinkLib
                 Log(msg);
                 // Raised with type 3 before the body is parsed, so subscribers receive every ERR
                 // line once here and possibly a second, detailed event below.
-                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(3, msg));
+                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(CommandReturnEventArgs.ERR, msg));
 
                 if (msg.Length > 4)
                 {
@@ -96,7 +96,7 @@ namespace SerialLinkLib
                         {
                             if (CheckUInt(substr[1], out uint status))
                             {
-                                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(3, substr[0], status));
+                                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(CommandReturnEventArgs.ERR, substr[0], status));
                             }
                             else
                             {
@@ -108,7 +108,7 @@ namespace SerialLinkLib
                         {
                             if (CheckUInt(substr[1], out uint status))
                             {
-                                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(3, substr[0], status));
+                                client.CommandReturnEvent?.Invoke(this, new CommandReturnEventArgs(CommandReturnEventArgs.ERR, substr[0], status));
                             }
                             else
                             {
@@ -613,8 +613,7 @@ namespace SerialLinkLib
             {
                 if (str.Length > 2)
                 {
-                    var strInner = str;
-                    strList = SplitVector(strInner.Substring(1, strInner.Length - 1 - 1));
+                    strList = SplitVector(str.Substring(1, str.Length - 2));
                     if (strList.Count > 0)
                     {
                         return true;
@@ -728,15 +727,15 @@ namespace SerialLinkLib
         internal void CommandHandler(object? sender, EventArgs e)
         {
             var args = (CommandReturnEventArgs)e;
-            if (args.Type == 0)
+            if (args.Type == CommandReturnEventArgs.ACK)
             {
                 Log("Command {0} acknowledged", args.Command);
             }
-            else if (args.Type == 1)
+            else if (args.Type == CommandReturnEventArgs.FIN)
             {
-                Log("Command {0} finished", ((CommandReturnEventArgs)e).Command);
+                Log("Command {0} finished", args.Command);
             }
-            else if (args.Type == 3)
+            else if (args.Type == CommandReturnEventArgs.ERR)
             {
                 if (args.Command == "PARSER")
                 {
