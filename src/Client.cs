@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace SerialLinkLib
 {

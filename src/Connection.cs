@@ -1,6 +1,4 @@
-using System.Management;
 using System.Runtime.Versioning;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace SerialLinkLib
 {
